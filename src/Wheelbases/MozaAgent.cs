@@ -186,7 +186,7 @@ public static class MozaAgent
         // IsAngle picks the overload by comparing setter names, so renaming the angle setter
         // string would silently send a single argument.
         var raw = f.IsAngle ? sdk.Invoke(f.Setter, value, value) : sdk.Invoke(f.Setter, value);
-        emit($"   {f.Setter}({value}{(f.IsAngle ? $", {value}" : "")}) -> {raw.Status}");
+        emit($"   {f.Setter}({value}{(f.IsAngle ? $", {value}" : "")}) -> {raw.error}");
         await Task.Delay(GapBetweenWritesMs); // space the setters so the SDK isn't flooded
     }
 
@@ -219,7 +219,7 @@ public static class MozaAgent
             var still = new List<(Field, int)>();
             foreach (var (f, want) in mismatch)
             {
-                var read = sdk.Invoke(f.Getter).Value;
+                var read = sdk.Invoke(f.Getter).returnValue;
                 int? got = read switch { int i => i, Tuple<int, int> t => t.Item1, _ => null };
                 bool ok = got == want;
                 // A match is logged as soon as it is seen. A miss is logged only on the last
