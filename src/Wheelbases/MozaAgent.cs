@@ -167,9 +167,9 @@ public static class MozaAgent
         var verifiable = wanted.Where(w => w.Field.Verifiable).ToList();   // FFB, Angle: have getters
         var unverifiable = wanted.Where(w => !w.Field.Verifiable).ToList(); // Damper, Friction: write-only
         await Task.Delay(SettleMs);
-        var mismatch = new List<(Field, int)>();
-        var verified = new List<(Field, int)>();
-        var expected = wanted;
+        var mismatch = verifiable.Count > 0 ? await VerifyAsync(sdk, emit, verifiable) : new();
+        var verified = verifiable.Except(mismatch).ToList();
+        var expected = unverifiable;
         if (mismatch.Count > 0) return (false, "Şunlar Base'e geçmedi: " + Describe(mismatch));
         var msg = verified.Count > 0 ? "Doğrulandı: " + Describe(verified) + "." : "Uygulandı.";
         if (expected.Count > 0) msg += " Yazıldı (Pit House'tan bakılabilir): " + Describe(expected) + ".";
