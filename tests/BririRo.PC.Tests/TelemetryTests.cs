@@ -1,5 +1,6 @@
 using System.Globalization;
 using BririRo.PC.Telemetry;
+using BririRo.PC.Telemetry.Games;
 
 namespace BririRo.PC.Tests;
 
@@ -11,6 +12,14 @@ public class TelemetryTests
         using var source = new FakeTelemetrySource();
         Assert.Matches(@"^D,spd=\d+,rpm=\d+,rpmmax=8000,gear=1,fuel=40\.00,lapcur=\d+,lapbest=-1,laplast=-1,pos=3,lapnum=1,pit=1$",
             source.Poll().ToLine());
+    }
+
+    [Fact]
+    public void GameWithoutItsSharedMemoryIsNotRunning()
+    {
+        using var source = new AssettoCorsaSource();
+        Assert.Null(source.Poll());
+        Assert.Equal("Oyun çalışmıyor", source.Status);
     }
 
     [Fact]

@@ -17,6 +17,8 @@ public static class TestEnv
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
+        // The WMI stand-in lists the card links of the current folder.
+        Directory.SetCurrentDirectory(Directory.CreateDirectory(Path.Combine(Home, "ports")).FullName);
     }
 
     /// <summary>Starts the program's apphost with its output read line by line into <paramref name="output"/>.</summary>
