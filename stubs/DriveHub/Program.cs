@@ -82,6 +82,6 @@ void Unplug()
     unplugged = true;
     File.Delete(port);
     Console.WriteLine("Kart çıkarıldı.");
-    Thread.Sleep(4000); // longer than the program waits for a sign of life
+    Thread.Sleep(8000); // past the program's 3 s wait for a sign of life and its commands still waiting
     try { socat.Kill(); } catch { }
 }

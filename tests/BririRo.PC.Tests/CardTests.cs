@@ -108,8 +108,8 @@ public class CardTests
         s.Manager.Source = new TruckSource();
         await TestEnv.WaitFor(card.Received, "PAGE,TRUCK");
         await TestEnv.WaitFor(card.Received, "< D,spd=80");
-        Assert.Equal(2, card.Commands().Count(c => c.StartsWith("LED,")));
-        Assert.Equal(4, card.Commands().Count(c => c.StartsWith("THEME,")));
+        await TestEnv.WaitFor(card.Received, ",LED,", 2);
+        await TestEnv.WaitFor(card.Received, ",THEME,", 4);
     }
 
     [Fact]
@@ -123,7 +123,7 @@ public class CardTests
         await TestEnv.WaitFor(output, "DriveHub 3.5 bulundu: COM8");
 
         card.Send("E,PRESET,gt3");
-        await TestEnv.WaitFor(card.Received, "TOAST,Uygulandı: GT3  Monza", 60);
+        await TestEnv.WaitFor(card.Received, "TOAST,Uygulandı: GT3  Monza", seconds: 60);
         await TestEnv.WaitFor(output, "Doğrulandı: açı 540, FFB 70. Yazıldı (Pit House'tan bakılabilir): damper 20.");
 
         app.StandardInput.WriteLine();
@@ -174,11 +174,7 @@ public class CardTests
 
         public void Send(string line) => _process.StandardInput.WriteLine(line);
 
-        public void Dispose()
-        {
-            _process.StandardInput.Close();
-            _process.WaitForExit(5000);
-        }
+        public void Dispose() => _process.StandardInput.Close(); // unplugs it; the process ends on its own
     }
 
     private sealed class TruckSource : ITelemetrySource

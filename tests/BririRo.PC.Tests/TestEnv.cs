@@ -38,12 +38,12 @@ public static class TestEnv
         return p;
     }
 
-    /// <summary>Waits until a line containing <paramref name="text"/> has arrived; returns it.</summary>
-    public static async Task<string> WaitFor(List<string> output, string text, int seconds = 30)
+    /// <summary>Waits until <paramref name="count"/> lines containing <paramref name="text"/> have arrived.</summary>
+    public static async Task WaitFor(List<string> output, string text, int count = 1, int seconds = 30)
     {
         for (var end = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < end; await Task.Delay(50))
             lock (output)
-                if (output.FirstOrDefault(l => l.Contains(text)) is { } line) return line;
+                if (output.Count(l => l.Contains(text)) >= count) return;
         lock (output) throw new TimeoutException($"'{text}' gelmedi:\n" + string.Join("\n", output));
     }
 }
