@@ -93,15 +93,15 @@ public sealed class DeviceLink : IDisposable
 
             // ID,SDX,<family>,<type>,<firmware>,<protocol>,<serial>
             var f = id.Split(',');
-            // The identity needs at least six fields with a numeric protocol; anything shorter is
+            // The identity needs at least seven fields with a numeric protocol; anything shorter is
             // treated as old firmware.
-            if (f.Length < 6 || !int.TryParse(f[4], out var proto))
+            if (f.Length < 7 || !int.TryParse(f[5], out var proto))
             {
                 log($"{portName}: kart eski firmware çalıştırıyor ({id}). Yeni firmware'i yükleyin.");
                 link.Dispose();
                 return null;
             }
-            link.Info = new DeviceInfo(portName, f[1], f[2], f[3], proto, f[5]);
+            link.Info = new DeviceInfo(portName, f[2], f[3], f[4], proto, f[6]);
             if (proto != ProtocolVersion)
                 log($"UYARI: kart protokol {proto} bildiriyor, uygulama {ProtocolVersion} bekliyor.");
             return link;

@@ -50,7 +50,7 @@ void Answer(string line)
     if (unplugged) return;
     if (line.StartsWith("D,spd=") && telemetry++ % 30 != 0) return;
     Console.WriteLine("< " + line);
-    if (line == "WHO") Send("ID,SDX,DASH,1.0,1,BR000001");
+    if (line == "WHO") Send("ID,SDX,DRIVEHUB,DASH,1.2.0,1,BR000001");
     else if (line == "PING") Send("PONG");
     else if (line.Split(',', 3) is ["C", var seq, var command]) Send($"A,{seq},{Command(command.Split(','))}");
 }

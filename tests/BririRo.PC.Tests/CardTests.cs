@@ -23,7 +23,7 @@ public class CardTests
         using var card = new Card();
         using (var s = new Session())
         {
-            await TestEnv.WaitFor(s.Log, "DriveHub 3.5 bulundu: COM7  tip=DASH  fw=1.0  protokol=1  seri=BR000001");
+            await TestEnv.WaitFor(s.Log, "DriveHub 3.5 bulundu: COM7  tip=DASH  fw=1.2.0  protokol=1  seri=BR000001");
             await TestEnv.WaitFor(card.Received, "< D,spd=");
             await TestEnv.WaitFor(card.Received, "< PING");
             var expected = new List<string>
