@@ -88,7 +88,7 @@ public sealed class LightingConfig
         if (!LedOptions.IdleModes.Any(m => m.Id == IdleMode)) IdleMode = "breath";
         // Needs exactly six hex digits; anything else, including null, resets to the default
         // colour.
-        if (Color is not { Length: 6 } || !int.TryParse(Color, System.Globalization.NumberStyles.HexNumber, null, out _))
+        if (Color is not { Length: 6 } || !int.TryParse(Color, System.Globalization.NumberStyles.AllowHexSpecifier, null, out _))
             Color = "E10600";
         Color = Color.ToUpperInvariant();
 

@@ -153,7 +153,7 @@ public static class UpdateService
         {
             return new(UpdateCheckState.Failed, "Sunucuya ulaşılamadı: " + ex.Message);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return new(UpdateCheckState.Failed, "Güncelleme denetlenemedi: " + ex.Message);
         }

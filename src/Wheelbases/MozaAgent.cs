@@ -137,8 +137,8 @@ public static class MozaAgent
 
     /// <summary>
     /// Writes each given setting ("-" or a non-number leaves it alone; values are clamped to the
-    /// setting's safe range) with a short gap between calls, waits for the SDK to settle, then
-    /// reports the written values.
+    /// setting's safe range) with a short gap between calls, waits for the SDK to settle, reads
+    /// FFB and angle back, then reports the verified and the written values.
     /// </summary>
     private static async Task<(bool Ok, string Detail)> ApplyAsync(
         MozaSdk sdk, Action<string> emit, string ffb, string angle, string damper, string friction)

@@ -114,6 +114,7 @@ public sealed class MozaWheelbase : IWheelbase, IDisposable
     {
         // A live agent is reused, and a new one is started only if none exists or it has exited.
         if (_agent is { HasExited: false }) return true;
+        _agent?.Dispose();
 
         _ready = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
