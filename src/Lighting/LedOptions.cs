@@ -11,12 +11,12 @@ public sealed class ChainItem
 }
 
 public sealed record LedChoice(string Id, string Name);
-public sealed record LedPin(int Pin, string Name);
+public sealed record LedPin(int Pin);
 
-/// <summary>The values the card accepts in the lighting plan, with their display names.</summary>
+/// <summary>The values the card accepts in the lighting plan.</summary>
 public static class LedOptions
 {
-    public static readonly LedPin[] Pins = { new(13, "GPIO 13") };
+    public static readonly LedPin[] Pins = { new(13) };
 
     public static readonly LedChoice[] Zones =
     {
