@@ -455,12 +455,12 @@ public sealed class DeviceManager : IDisposable
     {
         var live = _live;
         var mode = Wheelbase.IsDryRun ? "DRY" : "LIVE"; // kart hangi modda olduğunu gösterebilsin
-        await link.CommandAsync($"TUNE,{G(live?.FfbPercent)},{G(live?.RotationDeg)},{G(live?.DamperPercent)},{G(live?.FrictionPercent)},{mode}");
+        await link.CommandAsync($"TUNE,{ValueOrDash(live?.FfbPercent)},{ValueOrDash(live?.RotationDeg)},{ValueOrDash(live?.DamperPercent)},{ValueOrDash(live?.FrictionPercent)},{mode}");
     }
     /// <summary>
     /// A null value is sent as "-", so the card can tell an unset field from zero.
     /// </summary>
-    internal static string G(int? v) => v?.ToString() ?? "-";
+    internal static string ValueOrDash(int? v) => v?.ToString() ?? "-";
 
     private static Preset ParseTune(string[] parts)
     {

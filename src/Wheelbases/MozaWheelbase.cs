@@ -45,7 +45,7 @@ public sealed class MozaWheelbase : IWheelbase, IDisposable
             // that calls TrySetResult.
             _result = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
             await _agent!.StandardInput.WriteLineAsync(
-                $"APPLY\t{id}\t{Fe(preset.FfbPercent)}\t{Fe(preset.RotationDeg)}\t{Fe(preset.DamperPercent)}\t{Fe(preset.FrictionPercent)}");
+                $"APPLY\t{id}\t{ValueOrDash(preset.FfbPercent)}\t{ValueOrDash(preset.RotationDeg)}\t{ValueOrDash(preset.DamperPercent)}\t{ValueOrDash(preset.FrictionPercent)}");
             await _agent.StandardInput.FlushAsync();
 
             // On timeout the agent is stopped, so the next call starts a fresh one rather than
@@ -205,5 +205,5 @@ public sealed class MozaWheelbase : IWheelbase, IDisposable
     /// An unset value is sent as "-", which keeps the tab-separated APPLY line at a fixed field
     /// count.
     /// </summary>
-    internal static string Fe(int? v) => v?.ToString() ?? "-";
+    internal static string ValueOrDash(int? v) => v?.ToString() ?? "-";
 }
