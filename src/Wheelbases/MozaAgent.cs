@@ -169,10 +169,9 @@ public static class MozaAgent
         await Task.Delay(SettleMs);
         var mismatch = verifiable.Count > 0 ? await VerifyAsync(sdk, emit, verifiable) : new();
         var verified = verifiable.Except(mismatch).ToList();
-        var expected = unverifiable;
         if (mismatch.Count > 0) return (false, "Şunlar Base'e geçmedi: " + Describe(mismatch));
         var msg = verified.Count > 0 ? "Doğrulandı: " + Describe(verified) + "." : "Uygulandı.";
-        if (expected.Count > 0) msg += " Yazıldı (Pit House'tan bakılabilir): " + Describe(expected) + ".";
+        if (unverifiable.Count > 0) msg += " Yazıldı (Pit House'tan bakılabilir): " + Describe(unverifiable) + ".";
         return (true, msg);
     }
 
