@@ -345,14 +345,14 @@ public sealed class DeviceManager : IDisposable
 
     private async Task OnDeviceEventAsync(string[] parts)
     {
-        // D,THEME,<sayfa>,<tema> — kartta bir gösterge teması seçildi.
+        // E,THEME,<sayfa>,<tema> — kartta bir gösterge teması seçildi.
         if (parts.Length >= 4 && parts[1] == "THEME" && DashThemes.Find(parts[3]) != null)
         {
             Log?.Invoke($"[kart] {(parts[2] == "TRUCK" ? "kamyon" : "yarış")} teması değiştirildi: {DashThemes.Find(parts[3])!.Name}");
             CardThemeChanged?.Invoke(parts[2] == "TRUCK", parts[3]);
             return;
         }
-        // D,ENC,+1/-1 — encoder ile liste gezildi: yalnızca kaydedilir.
+        // E,ENC,+1/-1 — encoder ile liste gezildi: yalnızca kaydedilir.
         if (parts.Length >= 3 && parts[1] == "ENC")
         {
             // A value without a minus sign is logged with "+".
@@ -390,7 +390,7 @@ public sealed class DeviceManager : IDisposable
             return;
         }
 
-        // D,PRESET,<id> — kartta bir preset seçildi: bildir VE uygula.
+        // E,PRESET,<id> — kartta bir preset seçildi: bildir VE uygula.
         if (parts.Length >= 3 && parts[1] == "PRESET")
         {
             Log?.Invoke("[kart] preset seçildi: " + parts[2]);
